@@ -175,6 +175,26 @@ namespace MiniblinkSharp.SkyBrowserAPI
                 MiniBlink.wkeOnConsole(handle, consoleCallback, IntPtr.Zero);
 
                 //JS调用函数
+                InvokeApi = (es, param) =>
+                {
+                    // invokeApi(name, ...): each further argument that is a function is handed to
+                    // the parser, which can call it back; the parser's string returns to the page.
+                    string api = Marshal.PtrToStringUni(MiniBlink.jsToTempStringW(es, MiniBlink.jsArg(es, 0)));
+                    List<JsFunctionProxy> functions = new List<JsFunctionProxy>();
+                    for (int i = 1; i < MiniBlink.jsArgCount(es); i++)
+                    {
+                        long arg = MiniBlink.jsArg(es, i);
+                        if (MiniBlink.jsIsFunction(arg))
+                        {
+                            functions.Add(new JsFunctionProxy(this, arg));
+                        }
+                    }
+                    if (apiInvokeParser == null)
+                    {
+                        return MiniBlink.jsUndefined();
+                    }
+                    return MiniBlink.jsStringW(es, apiInvokeParser(api, functions.ToArray()));
+                };
                 MiniBlink.wkeJsBindFunction("invokeApi", InvokeApi, IntPtr.Zero, 1);
                 loadUrlEndCallback = (wkeVieww, param, url, job, buf, len) => { };
                 MiniBlink.wkeOnLoadUrlEnd(handle, loadUrlEndCallback, IntPtr.Zero);
@@ -321,7 +341,7 @@ namespace MiniblinkSharp.SkyBrowserAPI
                     Cursor = Cursors.SizeNWSE;
                     break;
                 case WkeCursorInfo.WkeCursorInfoSouthResize:
-                    Cursor = Cursors.SizeWE;
+                    Cursor = Cursors.SizeNS;
                     break;
                 case WkeCursorInfo.WkeCursorInfoSouthEastResize:
                     Cursor = Cursors.SizeNWSE;

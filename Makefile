@@ -1,0 +1,6 @@
+.PHONY: build test
+
+build:
+	dotnet build src/SkyBrowser.csproj
+
+test: build
