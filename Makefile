@@ -1,6 +1,16 @@
 .PHONY: build test
+export LD_LIBRARY_PATH := $(CURDIR)/stubs/bin$(if $(LD_LIBRARY_PATH),:$(LD_LIBRARY_PATH))
+STUBS = stubs/bin/miniblink.dll stubs/bin/User32.DLL
 
-build:
+build: $(STUBS)
 	dotnet build src/SkyBrowser.csproj
+
+stubs/bin/miniblink.dll: stubs/miniblink.c
+	mkdir -p stubs/bin
+	cc -shared -fPIC -O2 -Wall -o $@ $< -lduktape
+
+stubs/bin/User32.DLL: stubs/user32.c
+	mkdir -p stubs/bin
+	cc -shared -fPIC -O2 -Wall -o $@ $<
 
 test: build
