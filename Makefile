@@ -1,4 +1,4 @@
-.PHONY: build test
+.PHONY: build test example
 export LD_LIBRARY_PATH := $(CURDIR)/stubs/bin$(if $(LD_LIBRARY_PATH),:$(LD_LIBRARY_PATH))
 STUBS = stubs/bin/miniblink.dll stubs/bin/User32.DLL
 
@@ -14,3 +14,7 @@ stubs/bin/User32.DLL: stubs/user32.c
 	cc -shared -fPIC -O2 -Wall -o $@ $<
 
 test: build
+
+example: $(STUBS)
+	dotnet build example/Example.csproj
+	cd example/bin/Debug/net48 && mono Example.exe
