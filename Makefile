@@ -13,7 +13,8 @@ stubs/bin/User32.DLL: stubs/user32.c
 	mkdir -p stubs/bin
 	cc -shared -fPIC -O2 -Wall -o $@ $<
 
-test: build
+test: $(STUBS)
+	xvfb-run -a dotnet test tests/SkyBrowser.Tests.csproj
 
 example: $(STUBS)
 	dotnet build example/Example.csproj
