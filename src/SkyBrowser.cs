@@ -116,7 +116,11 @@ namespace MiniblinkSharp.SkyBrowserAPI
             long fv = MiniBlink.jsGetGlobal(es, function);
 
             MiniBlink.jsTypeOf(fv);
-            MiniBlink.jsIsFunction(fv);
+            // A name that is no global function is not called, and gives null.
+            if (!MiniBlink.jsIsFunction(fv))
+            {
+                return null;
+            }
 
             // The argument count passed in must match the array length.
             long ret = MiniBlink.jsCallGlobal(es, fv, new long[] { MiniBlink.jsStringW(es, json) }, 1);
@@ -683,12 +687,11 @@ namespace MiniblinkSharp.SkyBrowserAPI
             {
                 num |= 16u;
             }
-            // This is an exact match, so Control+Shift together adds neither flag.
-            if (Control.ModifierKeys == Keys.Control)
+            if ((Control.ModifierKeys & Keys.Control) == Keys.Control)
             {
                 num |= 8u;
             }
-            if (Control.ModifierKeys == Keys.Shift)
+            if ((Control.ModifierKeys & Keys.Shift) == Keys.Shift)
             {
                 num |= 4u;
             }
@@ -761,25 +764,25 @@ namespace MiniblinkSharp.SkyBrowserAPI
         [MethodImpl(MethodImplOptions.NoInlining)]
         IntPtr WkeCreateViewCallback(IntPtr webView, IntPtr param, wkeNavigationType navigationType, IntPtr url, IntPtr windowFeatures)
         {
-            // Stores the requested URL in the url field before asking the host.
-            this.url = Marshal.PtrToStringUni(MiniBlink.wkeGetStringW(url));
+            // The requested URL goes to the url field only when it loads in this view.
+            string newUrl = Marshal.PtrToStringUni(MiniBlink.wkeGetStringW(url));
 
             if (newWindowsEvent != null)
             {
                 // If the handler returns true, the host has dealt with the new window. Otherwise
                 // the URL loads in this view. No native view is ever returned, so the engine does
                 // not open its own window.
-                bool flag = this.newWindowsEvent(this.url);
+                bool flag = this.newWindowsEvent(newUrl);
                 if (flag)
                 {
                     return new IntPtr(0);
                 }
-                Url = this.url;
+                Url = newUrl;
                 return new IntPtr(0);
             }
             else
             {
-                Url = this.url;
+                Url = newUrl;
                 return new IntPtr(0);
             }
         }
