@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using MiniblinkSharp.MiniBlinkAPI;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Drawing.Imaging;
 
 namespace MiniblinkSharp.SkyBrowserAPI
@@ -44,12 +43,10 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         public Rectangle CaptionRect
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return captionRect;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 captionRect = value;
@@ -59,12 +56,10 @@ namespace MiniblinkSharp.SkyBrowserAPI
         Func<string, JsFunctionProxy[], string> apiInvokeParser;
         public Func<string, JsFunctionProxy[], string> ApiInvokeParser
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return apiInvokeParser;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 apiInvokeParser = value;
@@ -76,7 +71,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region Constructor
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SkyBrowser()
         {
             //初始化定时器
@@ -98,7 +92,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region Public Method
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void CloseBrow()
         {
             // Removes this control from its parent before disposing. Parent must not be null here.
@@ -106,7 +99,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
             Dispose(true);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string CallJavaScript(string function, string json)
         {
             // Calls a global page function by name with one string argument, the JSON, and returns
@@ -128,7 +120,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
             return Marshal.PtrToStringUni(MiniBlink.jsToTempStringW(es, ret));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public long CallJavaScript(long fv, long[] args)
         {
             IntPtr es = MiniBlink.wkeGlobalExec(handle);
@@ -143,7 +134,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
         public delegate bool SetOpenWindowsFunction(string url);
         public event SetOpenWindowsFunction newWindowsEvent;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void OpenUrl(string url)
         {
             Url = url;
@@ -153,7 +143,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnCreateControl
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnCreateControl()
         {
             base.OnCreateControl();
@@ -232,7 +221,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region CallBack
         //Timer刷新界面
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Timer_Tick(object sender, EventArgs e)
         {
             // Repaints only when the engine reports changed content. This keeps the 25 ms timer
@@ -250,12 +238,10 @@ namespace MiniblinkSharp.SkyBrowserAPI
         [DefaultValue("")]
         public string Url
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return url;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 // IsReady stays false until the document-ready callback for this load sets it
@@ -271,7 +257,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
         #endregion
         #region OnPaint
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnPaint(PaintEventArgs e)
         {
             if (handle != IntPtr.Zero)
@@ -307,7 +292,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetCursors()
         {
             Console.WriteLine("cursorInfoType   -  " + MiniBlink.wkeGetCursorInfoType(handle));
@@ -407,7 +391,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnSizeChanged
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnSizeChanged(EventArgs e)
         {
             base.OnSizeChanged(e);
@@ -426,7 +409,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnMouseWheel
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);
@@ -440,7 +422,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnMouseDown
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
@@ -499,7 +480,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnMouseUp
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
@@ -536,7 +516,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnMouseMove
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
@@ -555,7 +534,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnKeyDown
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
@@ -569,7 +547,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnKeyPress
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
             base.OnKeyPress(e);
@@ -588,7 +565,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnMouseHover
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnMouseHover(EventArgs e)
         {
             base.OnMouseHover(e);
@@ -598,7 +574,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnMouseLeave
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnMouseLeave(EventArgs e)
         {
             base.OnMouseLeave(e);
@@ -608,7 +583,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnKeyUp
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnKeyUp(KeyEventArgs e)
         {
             base.OnKeyUp(e);
@@ -623,7 +597,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnGotFocus
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnGotFocus(EventArgs e)
         {
             base.OnGotFocus(e);
@@ -637,7 +610,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnLostFocus
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnLostFocus(EventArgs e)
         {
             base.OnLostFocus(e);
@@ -651,7 +623,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region OnPreViewKeyDown
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnPreviewKeyDown(PreviewKeyDownEventArgs e)
         {
             base.OnPreviewKeyDown(e);
@@ -668,7 +639,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region GetMouseFlags
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static uint GetMouseFlags(MouseEventArgs e)
         {
             // Builds wkeMouseFlags from the button. Left is 1, right 2, middle 16. Control adds 8
@@ -702,7 +672,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region Dispose
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void Dispose(bool disposing)
         {
             // isExit is set before cleanup begins.
@@ -735,7 +704,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
         #endregion
 
         #region WkeTitleChangedCallback
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void WkeTitleChangedCallback(IntPtr webView, IntPtr param, IntPtr title)
         {
             // The title goes to the form that contains this control. If the control has no form
@@ -751,7 +719,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region WkeDocumentReadyCallback
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void WkeDocumentReadyCallback(IntPtr webView, IntPtr param)
         {
             IsReady = true;
@@ -761,7 +728,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region WkeCreateViewCallback
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         IntPtr WkeCreateViewCallback(IntPtr webView, IntPtr param, wkeNavigationType navigationType, IntPtr url, IntPtr windowFeatures)
         {
             // The requested URL goes to the url field only when it loads in this view.
@@ -791,7 +757,6 @@ namespace MiniblinkSharp.SkyBrowserAPI
 
         #region WkeURLChangedCallback
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void WkeURLChangedCallback(IntPtr webView, IntPtr param, IntPtr urlString)
         {
             // Keeps Url in step with navigation inside the page without reloading, since this
