@@ -79,10 +79,9 @@ namespace MiniblinkSharp.SkyBrowserAPI
             bits = IntPtr.Zero;
             ClipFromCaptionRectList = new List<Rectangle>();
             //打开DoubleBuffered
-            Timer newTimer = new Timer();
+            timer = new Timer();
             // 25 ms sets how often the dirty check runs, about 40 times a second.
-            newTimer.Interval = 25;
-            timer = newTimer;
+            timer.Interval = 25;
             // Double buffering avoids flicker when the page bitmap is redrawn on every tick that
             // finds changed content.
             SetStyle(ControlStyles.OptimizedDoubleBuffer, true);
@@ -189,9 +188,9 @@ namespace MiniblinkSharp.SkyBrowserAPI
                     return MiniBlink.jsStringW(es, apiInvokeParser(api, functions.ToArray()));
                 };
                 MiniBlink.wkeJsBindFunction("invokeApi", InvokeApi, IntPtr.Zero, 1);
-                loadUrlEndCallback = (wkeVieww, param, url, job, buf, len) => { };
+                loadUrlEndCallback = (webView, param, url, job, buf, len) => { };
                 MiniBlink.wkeOnLoadUrlEnd(handle, loadUrlEndCallback, IntPtr.Zero);
-                loadUrlBeginCallback = (wkeVieww, param, url, job) =>
+                loadUrlBeginCallback = (webView, param, url, job) =>
                 {
                     // Hooks every request, and returning false lets the load go on as normal.
                     MiniBlink.wkeNetHookRequest(job);
@@ -429,15 +428,18 @@ namespace MiniblinkSharp.SkyBrowserAPI
             // empty rectangle, only the point (0,0) matches.
             if (e.Y >= CaptionRect.Y && e.X >= CaptionRect.X && e.X <= CaptionRect.X + CaptionRect.Width && e.Y <= CaptionRect.Y + CaptionRect.Height)
             {
-                bool flag1 = true;
+                bool dragForm = true;
                 // Any rectangle in ClipFromCaptionRectList that holds the point cancels the drag.
                 // This lets buttons inside the caption area still get clicks.
                 foreach (Rectangle rectangle in ClipFromCaptionRectList)
                 {
-                    bool flag2 = e.X >= rectangle.X && e.X <= rectangle.Width + rectangle.X && e.Y >= rectangle.Y && e.Y <= rectangle.Height + rectangle.Y;
-                    flag1 = flag2 ? false : flag1;
+                    bool inClipRect = e.X >= rectangle.X && e.X <= rectangle.Width + rectangle.X && e.Y >= rectangle.Y && e.Y <= rectangle.Height + rectangle.Y;
+                    if (inClipRect)
+                    {
+                        dragForm = false;
+                    }
                 }
-                if (flag1)
+                if (dragForm)
                 {
                     ReleaseCapture();
                     // 274 is WM_SYSCOMMAND and 61458 is SC_MOVE plus HTCAPTION, so the parent
@@ -643,29 +645,29 @@ namespace MiniblinkSharp.SkyBrowserAPI
         {
             // Builds wkeMouseFlags from the button. Left is 1, right 2, middle 16. Control adds 8
             // and Shift adds 4.
-            uint num = 0u;
+            uint flags = 0u;
             //wkeMouseFlags
             if (e.Button == MouseButtons.Left)
             {
-                num = 1u;
+                flags = 1u;
             }
             else if (e.Button == MouseButtons.Right)
             {
-                num |= 2u;
+                flags |= 2u;
             }
             else if (e.Button == MouseButtons.Middle)
             {
-                num |= 16u;
+                flags |= 16u;
             }
             if ((Control.ModifierKeys & Keys.Control) == Keys.Control)
             {
-                num |= 8u;
+                flags |= 8u;
             }
             if ((Control.ModifierKeys & Keys.Shift) == Keys.Shift)
             {
-                num |= 4u;
+                flags |= 4u;
             }
-            return num;
+            return flags;
         }
 
         #endregion
@@ -738,18 +740,17 @@ namespace MiniblinkSharp.SkyBrowserAPI
                 // If the handler returns true, the host has dealt with the new window. Otherwise
                 // the URL loads in this view. No native view is ever returned, so the engine does
                 // not open its own window.
-                bool flag = this.newWindowsEvent(newUrl);
-                if (flag)
+                if (this.newWindowsEvent(newUrl))
                 {
-                    return new IntPtr(0);
+                    return IntPtr.Zero;
                 }
                 Url = newUrl;
-                return new IntPtr(0);
+                return IntPtr.Zero;
             }
             else
             {
                 Url = newUrl;
-                return new IntPtr(0);
+                return IntPtr.Zero;
             }
         }
 
